@@ -60,7 +60,18 @@ namespace Agilent.B1500.Instrumentation.Models.AgE5270B.Functions
         // Property accessors
         //
 
-        public bool Running => !(m_triggerMutex.WaitOne(0, false));
+        public bool Running
+        {
+            get
+            {
+                if (m_triggerMutex.WaitOne(0, false))
+                {
+                    m_triggerMutex.ReleaseMutex();
+                    return false;
+                }
+                return true;
+            }
+        }
 
         protected ISetupContext Context => m_context;
 
@@ -260,6 +271,7 @@ namespace Agilent.B1500.Instrumentation.Models.AgE5270B.Functions
             {
                 using (new Setup.ExtendedCommandMode(this.cuio))
                 {
+                    ((ICommandWriter)this.cuio).Write("BULK 1");
                 }
             }
 
@@ -267,6 +279,7 @@ namespace Agilent.B1500.Instrumentation.Models.AgE5270B.Functions
             {
                 using (new Setup.ExtendedCommandMode(cuio))
                 {
+                    ((ICommandWriter)cuio).Write("BULK 0");
                 }
             }
         }
@@ -321,11 +334,12 @@ namespace Agilent.B1500.Instrumentation.Models.AgE5270B.Functions
 
         void ReportInterlockOpen(object sender, EventArgs args)
         {
-            m_interlockOpen = null;
+            m_interlockOpen = new InterlockOpenException();
         }
 
         void MaskNoError()
         {
+            ((ICommandWriter)m_context.Cuio).Write("EMASK");
         }
 
         void AssertNoError()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Xml.Serialization;
 using Agilent.B1500.DataModels;
 using Agilent.B1500.Instrumentation.Models.AgE5270B.Functions;
@@ -33,6 +34,7 @@ public class MeasurementFunctionTests
         public IQualifiedDouble[] Data = { new QualifiedDouble { Value = 1.5 } };
         public int Sink() => SinkData(Data);
         public int SinkBulky() => SinkBulkyData(new[] { Data }, true);
+        public IDisposable BulkyXfer() => BulkyXferMode.Create(Context.Cuio);
 
         protected override bool InvokeMeasurement() => Body(this);
         protected override void AbortMeasurement() => AbortCalled = true;
@@ -40,6 +42,15 @@ public class MeasurementFunctionTests
     }
 
     readonly ControlUnit m_unit = new ControlUnit();
+
+    static T OnOtherThread<T>(Func<T> function)
+    {
+        T result = default;
+        Thread thread = new Thread(() => result = function());
+        thread.Start();
+        thread.Join();
+        return result;
+    }
 
     [Fact]
     public void MeasureReturnsResultAndSinksDataAfterQueueReset()
@@ -66,6 +77,63 @@ public class MeasurementFunctionTests
 
         probe.Mask = new[] { ErrorCode.UndefinedCommand };
         Assert.True(probe.Invoke());
+    }
+
+    [Fact]
+    public void MaskSetDuringRunDoesNotOutliveIt()
+    {
+        bool asserted = true;
+        Probe probe = new Probe(m_unit) { Mask = new[] { ErrorCode.UndefinedCommand } };
+        probe.Body = p => { m_unit.Write("EMASK 100"); m_unit.Write("BAD"); m_unit.ClearBuffer(); asserted = p.ErrorAsserted; return true; };
+        probe.Invoke();
+        Assert.False(asserted);
+
+        probe.Body = p => { m_unit.Write("BAD"); m_unit.ClearBuffer(); asserted = p.ErrorAsserted; return true; };
+        probe.Invoke();
+        Assert.True(asserted);
+    }
+
+    [Fact]
+    public void InterlockOpenedDuringRunThrowsOnlyForThatRun()
+    {
+        Probe probe = new Probe(m_unit);
+        probe.Body = p => { m_unit.OpenInterlock(); return true; };
+        Assert.Throws<InterlockOpenException>(() => probe.Invoke());
+
+        probe.Body = p => true;
+        Assert.True(probe.Invoke());
+    }
+
+    [Fact]
+    public void RunningSeenFromOtherThreadAndReadingItBlocksNoRun()
+    {
+        bool running = false;
+        Probe probe = new Probe(m_unit);
+        Assert.False(probe.Running);
+        probe.Body = p => { running = OnOtherThread(() => p.Running); return false; };
+
+        Assert.False(OnOtherThread(probe.Invoke));
+        Assert.True(running);
+    }
+
+    [Fact]
+    public void BulkyTransferIsOnOnlyInsideItsBlock()
+    {
+        bool inside = false;
+        Probe probe = new Probe(m_unit);
+        probe.Body = p =>
+        {
+            using (p.BulkyXfer())
+            {
+                m_unit.ClearBuffer();
+                inside = m_unit.Bulky;
+            }
+            return true;
+        };
+
+        Assert.True(probe.Invoke());
+        Assert.True(inside);
+        Assert.False(m_unit.Bulky);
     }
 
     [Fact]
